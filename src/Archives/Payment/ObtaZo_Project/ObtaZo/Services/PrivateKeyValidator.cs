@@ -98,7 +98,7 @@ namespace ObtaZo.Services
 
         /// <summary>URL to export the private key from Polymarket's official website (language-aware).</summary>
         public static string KeyExportUrl =>
-            LanguageService.CurrentLanguage == AppLanguage.Portuguese
+            LanguageService.CurrentLanguage == LanguageService.Languages.PT_BR
                 ? "https://polymarket.com/pt/settings?tab=account"
                 : "https://polymarket.com/settings?tab=account";
     }
