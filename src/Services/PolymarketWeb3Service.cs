@@ -11,7 +11,7 @@ namespace ObtaZo.Services
 {
     public class PolymarketWeb3Service
     {
-        private const string RPC_URL = "https://polygon-bor.publicnode.com"; // Public Polygon node
+        private static string RPC_URL => AppEndpoints.PolygonRpc; // Public Polygon node
         public const string PUSD_ADDRESS = "0xC011a7E12a19f7B1f670d46F03B03f3342E82DFB";
         
         // Polymarket V2 exchange contracts.

@@ -19,7 +19,7 @@ namespace ObtaZo.Services
     /// </summary>
     public static class WalletTypeDetector
     {
-        private const string RPC_URL = "https://polygon-bor.publicnode.com";
+        private static string RPC_URL => AppEndpoints.PolygonRpc;
 
         // EIP-1967 implementation slot: bytes32(uint256(keccak256("eip1967.proxy.implementation")) - 1)
         private const string EIP1967_IMPL_SLOT =
