@@ -35,7 +35,8 @@ namespace PolymarketStandIn
 
             app.MapGet("/fee-rate", (HttpRequest req) =>
             {
-                lock (_lock) return Json(new JObject { ["base_fee"] = FeeRates.GetValueOrDefault(req.Query["token_id"].ToString()) });
+                string token = req.Query["token_id"];
+                lock (_lock) return Json(new JObject { ["base_fee"] = FeeRates.GetValueOrDefault(token), ["dynamic"] = DynamicFeeTokens.Contains(token) });
             });
 
             app.MapGet("/auth/derive-api-key", (HttpRequest req) =>

@@ -33,6 +33,7 @@ namespace PolymarketStandIn
         // ── CLOB ──
         public Dictionary<string, JObject> Books { get; } = new();      // token id → { bids, asks, neg_risk }
         public Dictionary<string, int> FeeRates { get; } = new();        // token id → base fee (bps)
+        public HashSet<string> DynamicFeeTokens { get; } = new();        // tokens whose fee is price-dependent
         public List<JObject> Trades { get; } = new();
         public List<JObject> Orders { get; } = new();                    // open orders
         public Dictionary<string, Credentials> Keys { get; } = new();    // issued API and builder keys
