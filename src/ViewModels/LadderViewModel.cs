@@ -1582,11 +1582,11 @@ namespace ObtaZo.ViewModels
                 decimal p = row.Price;
 
                 decimal bVol = buyDict.ContainsKey(p) ? buyDict[p] : 0;
-                row.SetRawVolume(bVol, isBack: true);
+                row.SetRawVolume(bVol, isBackSide: true);
                 if (bVol > 0 && p > localMaxBid) localMaxBid = p;
 
                 decimal aVol = sellDict.ContainsKey(p) ? sellDict[p] : 0;
-                row.SetRawVolume(aVol, isBack: false);
+                row.SetRawVolume(aVol, isBackSide: false);
                 if (aVol > 0 && p < localMinAsk) localMinAsk = p;
 
                 row.MyBuySize = userBuyDict.ContainsKey(p) ? userBuyDict[p] : 0;

@@ -906,7 +906,7 @@ namespace ObtaZo.ViewModels
 
         private void OpenSubscriptionPage()
         {
-            var baseUrl = "https://subscriptions.example/expirado.php";
+            var baseUrl = AppEndpoints.SubscriptionManageUrl;
             if (!string.IsNullOrWhiteSpace(Email))
             {
                 var sep = baseUrl.Contains('?') ? "&" : "?";

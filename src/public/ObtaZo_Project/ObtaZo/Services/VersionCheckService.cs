@@ -31,7 +31,7 @@ namespace ObtaZo.Services
 
         public static async Task<VersionInfo?> CheckAsync()
         {
-            const string url = "https://service-host.example/lasversion.json";
+            const string url = AppEndpoints.VersionCheck;
             try
             {
                 FileLogger.Log($"[VersionCheck] Fetching manifest from: {url}");

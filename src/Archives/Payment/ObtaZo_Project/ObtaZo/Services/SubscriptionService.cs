@@ -50,7 +50,7 @@ namespace ObtaZo.Services
                 };
 
                 var content  = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                const string checkUrl = "https://service-host.example/api/check_subscription.php";
+                const string checkUrl = AppEndpoints.SubscriptionCheck;
                 Logger.Log($"[Subscription] Checking '{email}' at {checkUrl}");
 
                 var response = await _client.PostAsync(checkUrl, content);
