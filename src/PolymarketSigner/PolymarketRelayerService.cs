@@ -59,7 +59,7 @@ namespace PolymarketSigner
         /// <summary>Sends amount pUSD from keys.ProxyWallet to recipient; returns the mined transaction hash.</summary>
         public async Task<string> SendUsdcTransferAsync(decimal amount, string recipient, PolymarketKeys keys)
         {
-            var key = new EthECKey(keys.PrivateKey.StartsWith("0x") ? keys.PrivateKey[2..] : keys.PrivateKey);
+            var key = ClobAuthSigner.SignerKey(keys.PrivateKey);
             string from = string.IsNullOrEmpty(keys.Address) ? key.GetPublicAddress() : keys.Address;
 
             var payload = JObject.Parse(await _http.GetStringAsync($"{AppEndpoints.Relayer}/relay-payload?address={from}&type=PROXY"));

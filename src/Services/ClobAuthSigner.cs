@@ -67,7 +67,7 @@ namespace ObtaZo.Services
         /// <summary>L1 headers: EIP-712 ClobAuth signature by the private key.</summary>
         public static void AddL1Headers(HttpRequestMessage request, string privateKey)
         {
-            var key = new EthECKey(privateKey.StartsWith("0x") ? privateKey[2..] : privateKey);
+            var key = SignerKey(privateKey);
             string address = key.GetPublicAddress();
             string timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
 
@@ -91,10 +91,13 @@ namespace ObtaZo.Services
 
         internal static JObject Member(string name, string type) => new JObject { ["name"] = name, ["type"] = type };
 
+        /// <summary>The signing key of a private key given with or without "0x".</summary>
+        public static EthECKey SignerKey(string privateKey) => new EthECKey(privateKey.StartsWith("0x") ? privateKey[2..] : privateKey);
+
         private static string SignerAddress(AppConfig cfg)
         {
             if (!string.IsNullOrEmpty(cfg.DerivedAddress) || string.IsNullOrEmpty(cfg.PrivateKey)) return cfg.DerivedAddress;
-            return new EthECKey(cfg.PrivateKey.StartsWith("0x") ? cfg.PrivateKey[2..] : cfg.PrivateKey).GetPublicAddress();
+            return SignerKey(cfg.PrivateKey).GetPublicAddress();
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using Nethereum.Signer;
 using Nethereum.Signer.EIP712;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -42,7 +41,7 @@ namespace ObtaZo.Services
         public async Task<string> PlaceOrderAsync(string privateKey, string apiKey, string apiSecret, string passphrase, string walletAddress,
             string tokenId, string side, decimal price, decimal size, int feeRateBps, string exchangeAddress)
         {
-            var key = new EthECKey(privateKey.StartsWith("0x") ? privateKey[2..] : privateKey);
+            var key = ClobAuthSigner.SignerKey(privateKey);
             string signer = key.GetPublicAddress();
             bool isBuy = string.Equals(side, "BUY", StringComparison.OrdinalIgnoreCase);
 

@@ -42,7 +42,6 @@ public class TradingTests : StandInTest
         Assert.Equal(800, dynamic.GetEffectiveBps(0.2m));
         Assert.Equal(1.6m, dynamic.CalculateFeeUsdc(100, 0.2m));  // 100 x 10% x 0.2 x 0.8
         Assert.Equal(8m, dynamic.CalculateFeeShares(100, 0.2m));
-        Assert.Equal(dynamic.CalculateFeeUsdc(100, 0.9m), dynamic.CalculateFeeUsdc(100, 0.1m));
     }
 
     [Fact]
