@@ -1,11 +1,16 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Net.Http;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using Nethereum.ABI;
+using Nethereum.Hex.HexConvertors.Extensions;
+using Nethereum.Signer;
 using Nethereum.Signer.EIP712;
+using Nethereum.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -16,7 +21,18 @@ namespace ObtaZo.Services
     {
         // The CLOB fee-rate answer: { "base_fee": bps, "dynamic": bool }; dynamic marks a price-dependent fee.
         public const string DynamicFeeField = "dynamic";
-        private const string ZeroAddress = "0x0000000000000000000000000000000000000000";
+        private const string Bytes32Zero = "0x0000000000000000000000000000000000000000000000000000000000000000";
+
+        // CLOB V2 Order (EIP-712, domain version "2"): no taker, nonce, expiration or fee; fees are applied at match time.
+        private static readonly (string Name, string Type)[] OrderFields =
+        {
+            ("salt", "uint256"), ("maker", "address"), ("signer", "address"), ("tokenId", "uint256"), ("makerAmount", "uint256"),
+            ("takerAmount", "uint256"), ("side", "uint8"), ("signatureType", "uint8"), ("timestamp", "uint256"),
+            ("metadata", "bytes32"), ("builder", "bytes32")
+        };
+        private static readonly string OrderTypeString = "Order(" + string.Join(",", OrderFields.Select(f => f.Type + " " + f.Name)) + ")";
+        private const string DepositWrapperType =
+            "TypedDataSign(Order contents,string name,string version,uint256 chainId,address verifyingContract,bytes32 salt)";
 
         private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
@@ -51,22 +67,26 @@ namespace ObtaZo.Services
             var pusdUnits = new BigInteger(Math.Round(tickPrice * shares * 1_000_000m, 0, MidpointRounding.ToZero));
 
             int signatureType = await WalletTypeDetector.ResolveAsync(walletAddress, signer);
+            string maker = signatureType == 0 ? signer : walletAddress;
             var order = new JObject
             {
-                ["salt"] = new BigInteger(RandomNumberGenerator.GetInt32(int.MaxValue)).ToString(),
-                ["maker"] = signatureType == 0 ? signer : walletAddress,
-                ["signer"] = signer,
-                ["taker"] = ZeroAddress,
+                ["salt"] = RandomNumberGenerator.GetInt32(int.MaxValue),
+                ["maker"] = maker,
+                ["signer"] = signatureType == 3 ? walletAddress : signer,
                 ["tokenId"] = tokenId,
                 ["makerAmount"] = (isBuy ? pusdUnits : sharesUnits).ToString(),
                 ["takerAmount"] = (isBuy ? sharesUnits : pusdUnits).ToString(),
-                ["expiration"] = "0",
-                ["nonce"] = "0",
-                ["feeRateBps"] = feeRateBps.ToString(CultureInfo.InvariantCulture),
                 ["side"] = isBuy ? "BUY" : "SELL",
-                ["signatureType"] = signatureType.ToString(CultureInfo.InvariantCulture)
+                ["signatureType"] = signatureType,
+                ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture),
+                ["expiration"] = "0",
+                ["metadata"] = Bytes32Zero,
+                ["builder"] = Bytes32Zero
             };
-            order["signature"] = Eip712TypedDataSigner.Current.SignTypedDataV4(OrderTypedData(order, isBuy, exchangeAddress), key);
+            string typedData = OrderTypedData(order, isBuy, exchangeAddress);
+            order["signature"] = signatureType == 3
+                ? DepositWalletSignature(Eip712TypedDataSigner.Current.EncodeTypedData(typedData), walletAddress, key)
+                : Eip712TypedDataSigner.Current.SignTypedDataV4(typedData, key);
 
             string body = JsonConvert.SerializeObject(new { order, owner = apiKey, orderType = "GTC" });
             var req = new HttpRequestMessage(HttpMethod.Post, $"{AppEndpoints.ClobApi}/order")
@@ -90,13 +110,8 @@ namespace ObtaZo.Services
 
         private static string OrderTypedData(JObject order, bool isBuy, string exchangeAddress)
         {
-            var types = new JArray();
-            foreach (var (name, type) in new[] { ("salt", "uint256"), ("maker", "address"), ("signer", "address"), ("taker", "address"),
-                ("tokenId", "uint256"), ("makerAmount", "uint256"), ("takerAmount", "uint256"), ("expiration", "uint256"),
-                ("nonce", "uint256"), ("feeRateBps", "uint256"), ("side", "uint8"), ("signatureType", "uint8") })
-                types.Add(ClobAuthSigner.Member(name, type));
-
-            var message = (JObject)order.DeepClone();
+            var message = new JObject();
+            foreach (var (name, _) in OrderFields) message[name] = order[name];
             message["side"] = isBuy ? 0 : 1;
             return new JObject
             {
@@ -104,12 +119,32 @@ namespace ObtaZo.Services
                 {
                     ["EIP712Domain"] = new JArray(ClobAuthSigner.Member("name", "string"), ClobAuthSigner.Member("version", "string"),
                         ClobAuthSigner.Member("chainId", "uint256"), ClobAuthSigner.Member("verifyingContract", "address")),
-                    ["Order"] = types
+                    ["Order"] = new JArray(OrderFields.Select(f => ClobAuthSigner.Member(f.Name, f.Type)))
                 },
                 ["primaryType"] = "Order",
-                ["domain"] = new JObject { ["name"] = "Polymarket CTF Exchange", ["version"] = "1", ["chainId"] = ClobAuthSigner.ChainId, ["verifyingContract"] = exchangeAddress },
+                ["domain"] = new JObject { ["name"] = "Polymarket CTF Exchange", ["version"] = "2", ["chainId"] = ClobAuthSigner.ChainId, ["verifyingContract"] = exchangeAddress },
                 ["message"] = message
             }.ToString();
+        }
+
+        /// <summary>
+        /// ERC-7739 nested typed-data signature that a POLY_1271 deposit wallet checks in isValidSignature:
+        /// innerSig ++ exchange domain separator ++ contents (hashStruct(Order)) ++ Order type string ++ its length (uint16).
+        /// </summary>
+        private static string DepositWalletSignature(byte[] encodedOrder, string depositWallet, EthECKey key)
+        {
+            byte[] domainSeparator = encodedOrder[2..34], contents = encodedOrder[34..66];
+            byte[] typeString = Encoding.UTF8.GetBytes(OrderTypeString);
+            byte[] wrapperHash = new ABIEncode().GetSha3ABIEncoded(
+                new ABIValue("bytes32", Sha3Keccack.Current.CalculateHash(Encoding.UTF8.GetBytes(DepositWrapperType + OrderTypeString))),
+                new ABIValue("bytes32", contents),
+                new ABIValue("bytes32", Sha3Keccack.Current.CalculateHash(Encoding.UTF8.GetBytes("DepositWallet"))),
+                new ABIValue("bytes32", Sha3Keccack.Current.CalculateHash(Encoding.UTF8.GetBytes("1"))),
+                new ABIValue("uint256", ClobAuthSigner.ChainId), new ABIValue("address", depositWallet), new ABIValue("bytes32", new byte[32]));
+            byte[] digest = Sha3Keccack.Current.CalculateHash(new byte[] { 0x19, 0x01 }.Concat(domainSeparator).Concat(wrapperHash).ToArray());
+            byte[] inner = new MessageSigner().Sign(digest, key).HexToByteArray();
+            return inner.Concat(domainSeparator).Concat(contents).Concat(typeString)
+                .Concat(new[] { (byte)(typeString.Length >> 8), (byte)typeString.Length }).ToArray().ToHex(true);
         }
     }
 }

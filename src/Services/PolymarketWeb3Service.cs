@@ -15,8 +15,8 @@ namespace ObtaZo.Services
         public const string PUSD_ADDRESS = "0xC011a7E12a19f7B1f670d46F03B03f3342E82DFB";
         
         // Polymarket V2 exchange contracts.
-        public const string CTF_EXCHANGE      = "0xe2222d279d744050d28e00520010520000310F59";
-        public const string NEG_RISK_EXCHANGE = "0xE111180000d2663C0091e4f400237545B87B996B";
+        public const string CTF_EXCHANGE      = "0xE111180000d2663C0091e4f400237545B87B996B";
+        public const string NEG_RISK_EXCHANGE = "0xe2222d279d744050d28e00520010520000310F59";
         public const string NEG_RISK_ADAPTER  = "0xd91E80cF2E7be2e162c6513ceD06f1dD0dA35296";
 
         private readonly Web3 _web3;

@@ -43,7 +43,7 @@ namespace ObtaZo.ViewModels
         private decimal _wsEntryFeeShares;
         private MarketFeeInfo _marketFeeInfo = new MarketFeeInfo();
         private bool _marketFeeInfoFetched;
-        private string _cachedExchangeAddress = "0xe2222d279d744050d28e00520010520000310F59";
+        private string _cachedExchangeAddress = "0xE111180000d2663C0091e4f400237545B87B996B";
         private int _ordersRefreshCounter;
         private bool _isLiquidationInProgress;
         private DateTime _lastLiquidationTime = DateTime.MinValue;
@@ -576,12 +576,12 @@ namespace ObtaZo.ViewModels
                                 var root = Newtonsoft.Json.Linq.JObject.Parse(json);
                                 if (root["neg_risk"] != null && (bool)root["neg_risk"] == true)
                                 {
-                                    _cachedExchangeAddress = "0xE111180000d2663C0091e4f400237545B87B996B";
+                                    _cachedExchangeAddress = "0xe2222d279d744050d28e00520010520000310F59";
                                     Logger.Log($"[Market Initialization] Neg Risk detected. Exchange={_cachedExchangeAddress}");
                                 }
                                 else
                                 {
-                                    _cachedExchangeAddress = "0xe2222d279d744050d28e00520010520000310F59";
+                                    _cachedExchangeAddress = "0xE111180000d2663C0091e4f400237545B87B996B";
                                     Logger.Log($"[Market Initialization] Regular market. Exchange={_cachedExchangeAddress}");
                                 }
 

@@ -11,7 +11,11 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Nethereum.ABI;
+using Nethereum.Hex.HexConvertors.Extensions;
+using Nethereum.Signer;
 using Nethereum.Signer.EIP712;
+using Nethereum.Util;
 using Newtonsoft.Json.Linq;
 
 namespace PolymarketStandIn
@@ -126,12 +130,7 @@ namespace PolymarketStandIn
             {
                 bool negRisk = Books.TryGetValue(token, out var book) && ((bool?)book["neg_risk"] ?? false);
                 string exchange = negRisk ? NegRiskExchange : CtfExchange;
-                string signer;
-                try { signer = Eip712TypedDataSigner.Current.RecoverFromSignatureV4(Eip712TypedDataSigner.Current.EncodeTypedData(OrderTypedData(order, exchange)), (string)order["signature"]); }
-                catch { return Error(400, "invalid signature"); }
-                if (!string.Equals(signer, (string)order["signer"], StringComparison.OrdinalIgnoreCase) ||
-                    !string.Equals(signer, owner.Address, StringComparison.OrdinalIgnoreCase))
-                    return Error(400, "invalid signature");
+                if (!SignatureHolds(order, exchange, owner.Address)) return Error(400, "invalid signature");
 
                 var makerAmount = BigInteger.Parse((string)order["makerAmount"]);
                 var takerAmount = BigInteger.Parse((string)order["takerAmount"]);
@@ -152,7 +151,7 @@ namespace PolymarketStandIn
                     ["id"] = id, ["status"] = "LIVE", ["owner"] = owner.Key, ["maker_address"] = maker, ["market"] = market,
                     ["asset_id"] = token, ["side"] = order["side"], ["price"] = price.ToString("0.####", CultureInfo.InvariantCulture),
                     ["original_size"] = ((decimal)shares / 1_000_000m).ToString(CultureInfo.InvariantCulture), ["size_matched"] = "0",
-                    ["fee_rate_bps"] = order["feeRateBps"], ["signature_type"] = order["signatureType"]
+                    ["signature_type"] = order["signatureType"]
                 });
                 return Json(new JObject { ["success"] = true, ["orderID"] = id, ["status"] = "live", ["errorMsg"] = "" });
             }
@@ -219,23 +218,67 @@ namespace PolymarketStandIn
             }
         }.ToString();
 
+        private static readonly (string Name, string Type)[] OrderFields =
+        {
+            ("salt", "uint256"), ("maker", "address"), ("signer", "address"), ("tokenId", "uint256"), ("makerAmount", "uint256"),
+            ("takerAmount", "uint256"), ("side", "uint8"), ("signatureType", "uint8"), ("timestamp", "uint256"),
+            ("metadata", "bytes32"), ("builder", "bytes32")
+        };
+
+        /// <summary>
+        /// V2 order signature: types 0-2 a plain EIP-712 signature by the order's signer (type 0: also the maker, and for all
+        /// the API key's address); type 3 the ERC-7739 envelope of a deposit wallet (maker = signer), whose inner signature
+        /// must recover to the API key's address, as this server holds no wallet contract to ask.
+        /// </summary>
+        private static bool SignatureHolds(JObject order, string exchange, string owner)
+        {
+            try
+            {
+                byte[] encoded = Eip712TypedDataSigner.Current.EncodeTypedData(OrderTypedData(order, exchange));
+                string signature = (string)order["signature"], signer = (string)order["signer"], maker = (string)order["maker"];
+                bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+                int type = (int)order["signatureType"];
+                if (type is 0 or 1 or 2)
+                {
+                    string recovered = Eip712TypedDataSigner.Current.RecoverFromSignatureV4(encoded, signature);
+                    return Same(recovered, signer) && Same(recovered, owner) && (type != 0 || Same(recovered, maker));
+                }
+                if (type != 3 || !Same(signer, maker)) return false;
+
+                byte[] envelope = signature.HexToByteArray();
+                byte[] domainSeparator = encoded[2..34], contents = encoded[34..66];
+                int typeLength = envelope[^2] << 8 | envelope[^1];
+                if (envelope.Length != 65 + 64 + typeLength + 2 || !envelope[65..97].SequenceEqual(domainSeparator) ||
+                    !envelope[97..129].SequenceEqual(contents))
+                    return false;
+                string typeString = Encoding.UTF8.GetString(envelope, 129, typeLength);
+                var keccak = new Sha3Keccack();
+                byte[] wrapperHash = new ABIEncode().GetSha3ABIEncoded(
+                    new ABIValue("bytes32", keccak.CalculateHash(Encoding.UTF8.GetBytes(
+                        "TypedDataSign(Order contents,string name,string version,uint256 chainId,address verifyingContract,bytes32 salt)" + typeString))),
+                    new ABIValue("bytes32", contents), new ABIValue("bytes32", keccak.CalculateHash(Encoding.UTF8.GetBytes("DepositWallet"))),
+                    new ABIValue("bytes32", keccak.CalculateHash(Encoding.UTF8.GetBytes("1"))), new ABIValue("uint256", 137),
+                    new ABIValue("address", maker), new ABIValue("bytes32", new byte[32]));
+                byte[] digest = keccak.CalculateHash(new byte[] { 0x19, 0x01 }.Concat(domainSeparator).Concat(wrapperHash).ToArray());
+                return Same(new MessageSigner().EcRecover(digest, envelope[..65].ToHex(true)), owner);
+            }
+            catch { return false; }
+        }
+
         private static string OrderTypedData(JObject order, string exchange)
         {
-            var fields = new[] { ("salt", "uint256"), ("maker", "address"), ("signer", "address"), ("taker", "address"), ("tokenId", "uint256"),
-                ("makerAmount", "uint256"), ("takerAmount", "uint256"), ("expiration", "uint256"), ("nonce", "uint256"), ("feeRateBps", "uint256"),
-                ("side", "uint8"), ("signatureType", "uint8") };
             var message = new JObject();
-            foreach (var (name, _) in fields) message[name] = order[name];
+            foreach (var (name, _) in OrderFields) message[name] = order[name];
             message["side"] = (string)order["side"] == "BUY" ? 0 : 1;
             return new JObject
             {
                 ["types"] = new JObject
                 {
                     ["EIP712Domain"] = new JArray(Field("name", "string"), Field("version", "string"), Field("chainId", "uint256"), Field("verifyingContract", "address")),
-                    ["Order"] = new JArray(fields.Select(f => Field(f.Item1, f.Item2)))
+                    ["Order"] = new JArray(OrderFields.Select(f => Field(f.Name, f.Type)))
                 },
                 ["primaryType"] = "Order",
-                ["domain"] = new JObject { ["name"] = "Polymarket CTF Exchange", ["version"] = "1", ["chainId"] = 137, ["verifyingContract"] = exchange },
+                ["domain"] = new JObject { ["name"] = "Polymarket CTF Exchange", ["version"] = "2", ["chainId"] = 137, ["verifyingContract"] = exchange },
                 ["message"] = message
             }.ToString();
         }

@@ -17,8 +17,8 @@ namespace PolymarketStandIn
     public partial class StandInServer : IAsyncDisposable
     {
         public const string PUSD = "0xc011a7e12a19f7b1f670d46f03b03f3342e82dfb";
-        public const string CtfExchange = "0xe2222d279d744050d28e00520010520000310f59";
-        public const string NegRiskExchange = "0xe111180000d2663c0091e4f400237545b87b996b";
+        public const string CtfExchange = "0xe111180000d2663c0091e4f400237545b87b996b";
+        public const string NegRiskExchange = "0xe2222d279d744050d28e00520010520000310f59";
 
         private readonly object _lock = new();
         private WebApplication _app;

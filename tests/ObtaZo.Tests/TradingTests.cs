@@ -73,7 +73,6 @@ public class TradingTests : StandInTest
         Assert.Equal(Proxy.ToLowerInvariant(), (string)buyOrder["maker_address"]);
         var sellOrder = Server.Orders.Single(o => (string)o["id"] == (string)JObject.Parse(sell)["orderID"]);
         Assert.Equal(("SELL", "0.6", "7"), ((string)sellOrder["side"], (string)sellOrder["price"], (string)sellOrder["original_size"]));
-        Assert.Equal("30", (string)sellOrder["fee_rate_bps"]);
 
         var api = new PolymarketApiService();
         Assert.Equal(2, JObject.Parse(await api.GetOpenOrdersAsync(null, Token))["data"].Count());
@@ -116,6 +115,21 @@ public class TradingTests : StandInTest
         await Place(cfg, "SELL", 0.5m, 10m, wallet: Eoa);
         Assert.Equal(0, cfg.WalletSignatureType);
         Assert.Equal(("0", Eoa.ToLowerInvariant()), ((string)Server.Orders.Last()["signature_type"], (string)Server.Orders.Last()["maker_address"]));
+    }
+
+    [Fact]
+    public async Task DepositWalletOrderCarriesTheErc7739Envelope()
+    {
+        const string depositWallet = "0x3a3b3c3d3e3f404142434445464748494a4b4c4d";
+        var cfg = await TraderAsync();
+        cfg.WalletSignatureType = null;
+        Server.Code[depositWallet] = "0x6080";
+        Server.Storage[(depositWallet, "0x360894a13ba1a3210667c828492db98dca3e2076cc3735a920a3ca505d382bbc")] = "0x" + new string('0', 24) + "ab".PadLeft(40, '0');
+
+        await Place(cfg, "SELL", 0.5m, 10m, wallet: depositWallet);
+        Assert.Equal(3, cfg.WalletSignatureType);
+        var order = Server.Orders.Single();
+        Assert.Equal(("3", depositWallet), ((string)order["signature_type"], (string)order["maker_address"]));
     }
 
     private PolymarketKeys Keys(AppConfig cfg) => new()
