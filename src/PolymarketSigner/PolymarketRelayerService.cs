@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Numerics;
 using System.Text;
@@ -103,8 +104,10 @@ namespace PolymarketSigner
 
             for (int i = 0; i < StatusPolls; i++)
             {
-                var tx = JObject.Parse(await _http.GetStringAsync($"{AppEndpoints.Relayer}/transaction?id={id}"));
-                string state = (string)tx["state"];
+                // The relayer answers a JSON array of transactions: take the first (an object answer works too)
+                var answer = JToken.Parse(await _http.GetStringAsync($"{AppEndpoints.Relayer}/transaction?id={id}"));
+                var tx = answer is JArray list ? list.FirstOrDefault() as JObject : (JObject)answer;
+                string state = (string)tx?["state"];
                 OnLog?.Invoke($"[Relayer] {id}: {state}");
                 if (state is "STATE_MINED" or "STATE_CONFIRMED") return (string)tx["transactionHash"];
                 if (state is "STATE_FAILED" or "STATE_INVALID") throw new Exception($"Relayer transaction {state}: {tx}");

@@ -10,6 +10,7 @@ namespace ObtaZo.Services
 
         // Polymarket hosts the services call (production by default; tests point them at the stand-in).
         public static string GammaApi { get; set; } = "https://gamma-api.polymarket.com";
+        public static string SiteApi { get; set; } = "https://polymarket.com";
         public static string DataApi { get; set; } = "https://data-api.polymarket.com";
         public static string ClobApi { get; set; } = "https://clob.polymarket.com";
         public static string Relayer { get; set; } = "https://relayer-v2.polymarket.com";

@@ -31,9 +31,12 @@ namespace ObtaZo.Services
             }
         }
 
+        /// <summary>Makes config the session's configuration; the language chosen in this session is kept.</summary>
         public static void SetCurrent(AppConfig config)
         {
+            string? language = Current.Language;
             Current = config ?? new AppConfig();
+            if (language != null) Current.Language = language;
         }
 
         public static void Save(string email, string privateKey, string apiKey, string apiSecret, string passphrase,
@@ -48,10 +51,16 @@ namespace ObtaZo.Services
             Current.WalletSignatureType = walletSignatureType;
             if (!persist) return;
 
+            Persist();
+            if (!silent) Logger.Log($"[Config] Saved {ConfigPath} (wallet={walletAddress}).");
+        }
+
+        /// <summary>Writes the configuration to config.json, never the private key.</summary>
+        public static void Persist()
+        {
             var json = JObject.FromObject(Current);
             json.Remove(nameof(AppConfig.PrivateKey));
             File.WriteAllText(ConfigPath, json.ToString(Formatting.Indented));
-            if (!silent) Logger.Log($"[Config] Saved {ConfigPath} (wallet={walletAddress}).");
         }
     }
 }

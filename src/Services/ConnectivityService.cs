@@ -4,7 +4,10 @@ using System.Threading.Tasks;
 
 namespace ObtaZo.Services
 {
-    /// <summary>Service lights of the login: Online when a host answers, Error on an error status, Offline when unreachable.</summary>
+    /// <summary>
+    /// Service lights of the login: Online when a host answers below 500 (the relayer has no root route and may
+    /// answer 404 while up), Error on a 5xx, Offline when unreachable.
+    /// </summary>
     public static class ConnectivityService
     {
         private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(8) };
@@ -20,7 +23,7 @@ namespace ObtaZo.Services
             try
             {
                 var resp = await _http.GetAsync(host + "/");
-                return resp.IsSuccessStatusCode ? ServiceStatus.Online : ServiceStatus.Error;
+                return (int)resp.StatusCode < 500 ? ServiceStatus.Online : ServiceStatus.Error;
             }
             catch (Exception ex)
             {

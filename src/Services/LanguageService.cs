@@ -13,7 +13,10 @@ namespace ObtaZo.Services
         {
             CurrentLanguage = language;
             if (ConfigurationService.Current != null)
+            {
                 ConfigurationService.Current.Language = language.ToString();
+                ConfigurationService.Persist();
+            }
         }
 
         /// <summary>The current language's text for a key, or the key itself when unknown.</summary>

@@ -16,9 +16,9 @@ namespace ObtaZo.Services
     /// </summary>
     public class PolymarketApiService
     {
-        // Gamma page of one crypto interval's events ({ events, hasMore, totalCount }); the interval
-        // ("5M", "15M", "1H") is the events' tag slug.
-        public const string CryptoEventsPath = "/events/pagination";
+        // polymarket.com's site API: one page of a crypto interval's windows ({ events, hasMore, totalCount }),
+        // the interval ("5M", "15M", "1H") as _c; it may also list windows that have already ended.
+        public const string CryptoMarketsPath = "/api/crypto/markets";
         private const int CryptoPageSize = 100;
 
         private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
@@ -37,16 +37,17 @@ namespace ObtaZo.Services
             for (int offset = 0; ; offset += CryptoPageSize)
             {
                 string json = await _http.GetStringAsync(
-                    $"{AppEndpoints.GammaApi}{CryptoEventsPath}?tag_slug={Uri.EscapeDataString(candle)}&active=true&closed=false&limit={CryptoPageSize}&offset={offset}");
+                    $"{AppEndpoints.SiteApi}{CryptoMarketsPath}?_c={Uri.EscapeDataString(candle)}&_sts=active&_l={CryptoPageSize}&_offset={offset}");
                 var page = JsonConvert.DeserializeObject<CryptoMarketsResponse>(json, _json);
                 all.AddRange(page?.Events ?? new List<Event>());
                 if (page == null || !page.HasMore || page.Events == null || page.Events.Count == 0) break;
             }
 
+            // Up/down windows: {ticker}-updown-{5m|15m}-{start} and {coin}-up-or-down-{date}-{hour}-et; the coin is the first segment
             var now = DateTime.UtcNow;
             return all
-                .Where(e => e.Slug != null && e.Slug.Contains("-up-or-down-") && e.EndDate.ToUniversalTime() > now)
-                .GroupBy(e => e.Slug![..e.Slug!.IndexOf("-up-or-down-", StringComparison.Ordinal)])
+                .Where(e => e.Slug != null && (e.Slug.Contains("-updown-") || e.Slug.Contains("-up-or-down-")) && e.EndDate.ToUniversalTime() > now)
+                .GroupBy(e => e.Slug!.Split('-')[0])
                 .Select(g => g.OrderBy(e => e.EndDate).First())
                 .ToList();
         }

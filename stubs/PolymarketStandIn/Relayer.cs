@@ -56,7 +56,7 @@ namespace PolymarketStandIn
             app.MapGet("/transaction", (HttpRequest req) =>
             {
                 lock (_lock)
-                    return RelayTransactions.TryGetValue(req.Query["id"].ToString(), out var tx) ? Json(tx) : Error(404, "transaction not found");
+                    return RelayTransactions.TryGetValue(req.Query["id"].ToString(), out var tx) ? Json(new JArray(tx)) : Error(404, "transaction not found");
             });
 
             app.MapPost("/submit", async (HttpRequest req) =>

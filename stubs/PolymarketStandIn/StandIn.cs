@@ -26,6 +26,9 @@ namespace PolymarketStandIn
         public string Url { get; private set; }
         public string WsUrl => "ws" + Url.Substring(4);
 
+        /// <summary>When set, every request answers this status, as a host in an outage does.</summary>
+        public int? OutageStatus { get; set; }
+
         // ── Gamma / Data API ──
         public List<JObject> Events { get; } = new();
         public Dictionary<string, JArray> Positions { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -47,6 +50,11 @@ namespace PolymarketStandIn
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
             server._app = builder.Build();
+            server._app.Use(async (ctx, next) =>
+            {
+                if (server.OutageStatus is int status) ctx.Response.StatusCode = status;
+                else await next();
+            });
             server._app.UseWebSockets();
             server.MapGamma(server._app);
             server.MapClob(server._app);
@@ -84,15 +92,17 @@ namespace PolymarketStandIn
                         Flag(req, "active", e["active"]) && Flag(req, "closed", e["closed"]))));
             });
 
-            app.MapGet("/events/pagination", (HttpRequest req) =>
+            // polymarket.com's site API: the crypto up/down windows of one interval (_c, the events' tag slug);
+            // _sts=active keeps the events that are not closed.
+            app.MapGet("/api/crypto/markets", (HttpRequest req) =>
             {
-                int limit = int.Parse(req.Query["limit"].FirstOrDefault() ?? "20");
-                int offset = int.Parse(req.Query["offset"].FirstOrDefault() ?? "0");
+                int limit = int.Parse(req.Query["_l"].FirstOrDefault() ?? "20");
+                int offset = int.Parse(req.Query["_offset"].FirstOrDefault() ?? "0");
                 lock (_lock)
                 {
                     var hits = Events.Where(e =>
-                        (e["tags"] as JArray ?? new JArray()).Any(t => string.Equals((string)t["slug"], req.Query["tag_slug"], StringComparison.OrdinalIgnoreCase)) &&
-                        Flag(req, "active", e["active"]) && Flag(req, "closed", e["closed"])).ToList();
+                        (e["tags"] as JArray ?? new JArray()).Any(t => string.Equals((string)t["slug"], req.Query["_c"], StringComparison.OrdinalIgnoreCase)) &&
+                        (req.Query["_sts"] != "active" || !((bool?)e["closed"] ?? false))).ToList();
                     return Json(new JObject
                     {
                         ["events"] = new JArray(hits.Skip(offset).Take(limit)),

@@ -28,11 +28,14 @@ public class ApiServiceTests : StandInTest
         string soon = DateTime.UtcNow.AddMinutes(10).ToString("o"), later = DateTime.UtcNow.AddMinutes(25).ToString("o");
         Server.Events.Add(Evt("1", "ars-che", "Arsenal vs. Chelsea", later, series: "10359"));
         Server.Events.Add(Evt("2", "old-game", "Old game", later, series: "10359", closed: true));
-        Server.Events.Add(Evt("3", "btc-up-or-down-15m-1700000900", "BTC", later, tag: "15M"));
-        Server.Events.Add(Evt("4", "btc-up-or-down-15m-1700000000", "BTC", soon, tag: "15M"));
-        Server.Events.Add(Evt("5", "eth-up-or-down-15m-1700000000", "ETH", soon, tag: "15M"));
-        Server.Events.Add(Evt("6", "sol-up-or-down-15m-1600000000", "SOL", DateTime.UtcNow.AddMinutes(-5).ToString("o"), tag: "15M"));
-        Server.Events.Add(Evt("7", "btc-up-or-down-5m-1700000000", "BTC 5m", soon, tag: "5M"));
+        string ended = DateTime.UtcNow.AddMinutes(-5).ToString("o");
+        long start = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 900 * 900;
+        Server.Events.Add(Evt("3", $"btc-updown-15m-{start - 900}", "BTC", ended, tag: "15M"));
+        Server.Events.Add(Evt("4", $"btc-updown-15m-{start}", "BTC", soon, tag: "15M"));
+        Server.Events.Add(Evt("5", $"btc-updown-15m-{start + 900}", "BTC", later, tag: "15M"));
+        Server.Events.Add(Evt("6", $"eth-updown-15m-{start - 900}", "ETH", ended, tag: "15M"));
+        Server.Events.Add(Evt("7", $"eth-updown-15m-{start}", "ETH", soon, tag: "15M"));
+        Server.Events.Add(Evt("8", "bitcoin-up-or-down-december-10-4pm-et", "Bitcoin 1H", soon, tag: "1H"));
 
         var series = await _api.GetEventsAsync("10359");
         Assert.Equal("1", Assert.Single(series).Id);
@@ -40,7 +43,8 @@ public class ApiServiceTests : StandInTest
         Assert.Equal(1500.5, series[0].Markets[0].Liquidity);
 
         var crypto = await _api.GetCryptoMarketsAsync("15M");
-        Assert.Equal(new[] { "4", "5" }, crypto.Select(e => e.Id).OrderBy(x => x));
+        Assert.Equal(new[] { "4", "7" }, crypto.Select(e => e.Id).OrderBy(x => x));
+        Assert.Equal("8", Assert.Single(await _api.GetCryptoMarketsAsync("1H")).Id);
 
         Assert.Equal("Arsenal vs. Chelsea", (await _api.GetEventBySlugAsync("ars-che")).Title);
         Assert.Null(await _api.GetEventBySlugAsync("no-such-event"));
@@ -134,11 +138,15 @@ public class ApiServiceTests : StandInTest
     }
 
     [Fact]
-    public async Task ServiceStatusesOnlineAndUnreachable()
+    public async Task ServiceStatusesOnlineErrorAndUnreachable()
     {
         Assert.Equal(ServiceStatus.Online, await ConnectivityService.CheckClobStatusAsync());
-        Assert.Equal(ServiceStatus.Online, await ConnectivityService.CheckRelayerStatusAsync());
         Assert.Equal(ServiceStatus.Online, await ConnectivityService.CheckWalletApiStatusAsync());
+
+        AppEndpoints.Relayer = Server.Url + "/relayer";    // a host with no root route answers 404 while up
+        Assert.Equal(ServiceStatus.Online, await ConnectivityService.CheckRelayerStatusAsync());
+        Server.OutageStatus = 503;
+        Assert.Equal(ServiceStatus.Error, await ConnectivityService.CheckRelayerStatusAsync());
 
         AppEndpoints.ClobApi = "http://127.0.0.1:9";
         Assert.Equal(ServiceStatus.Offline, await ConnectivityService.CheckClobStatusAsync());

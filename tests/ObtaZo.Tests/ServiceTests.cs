@@ -58,7 +58,8 @@ public class ConfigurationServiceTests : IDisposable
     [Fact]
     public void SaveWritesEverythingButThePrivateKeyAndLoadReadsItBack()
     {
-        ConfigurationService.SetCurrent(new AppConfig { BuilderApiKey = "b", Language = "EN_US" });
+        ConfigurationService.SetCurrent(new AppConfig { BuilderApiKey = "b" });
+        ConfigurationService.Current.Language = "EN_US";
         ConfigurationService.Save("a@b.c", "deadbeef", "key", "secret", "pass", "0xWallet", false, null, true);
         Assert.Equal("deadbeef", ConfigurationService.Current.PrivateKey);
         Assert.True(ConfigurationService.Current.IsConfigured);
@@ -97,8 +98,12 @@ public class LanguageServiceTests
         ConfigurationService.SetCurrent(new AppConfig());
         LanguageService.SetLanguage(LanguageService.Languages.EN_US);
         Assert.Equal("Draw", LanguageService.GetString("Str_Draw"));
-        Assert.Equal("EN_US", ConfigurationService.Current.Language);
         Assert.Equal("https://polymarket.com/settings?tab=account", PrivateKeyValidator.KeyExportUrl);
+
+        // Kept in config.json across a restart, and across the wallet's config put in at unlock
+        ConfigurationService.Load();
+        ConfigurationService.SetCurrent(new AppConfig { Language = "PT_BR" });
+        Assert.Equal("EN_US", ConfigurationService.Current.Language);
 
         LanguageService.SetLanguage(LanguageService.Languages.PT_BR);
         Assert.Equal("Empate", LanguageService.GetString("Str_Draw"));
@@ -106,6 +111,7 @@ public class LanguageServiceTests
         Assert.Contains("/pt/", PrivateKeyValidator.KeyExportUrl);
 
         Assert.Equal("Str_NoSuchKey", LanguageService.GetString("Str_NoSuchKey"));
+        File.Delete(ConfigurationService.ConfigPath);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public abstract class StandInTest : IAsyncLifetime
     public async ValueTask InitializeAsync()
     {
         Server = await StandInServer.StartAsync();
-        AppEndpoints.GammaApi = AppEndpoints.DataApi = AppEndpoints.ClobApi = AppEndpoints.Relayer = Server.Url;
+        AppEndpoints.GammaApi = AppEndpoints.SiteApi = AppEndpoints.DataApi = AppEndpoints.ClobApi = AppEndpoints.Relayer = Server.Url;
         AppEndpoints.PolygonRpc = Server.Url + "/rpc";
         ConfigurationService.SetCurrent(new AppConfig { PrivateKey = PrivateKey, WalletAddress = Proxy });
     }
