@@ -328,6 +328,7 @@ namespace ObtaZo.ViewModels
 
             // Subscribe to Global PnL (avoids double polling if MainViewModel already fetched it)
             MainViewModel.OnGlobalPositionsUpdated += OnGlobalPositionsUpdated;
+            SyncTextFromValue();
         }
 
         private async Task EnsureFeeRateAsync()
@@ -523,6 +524,7 @@ namespace ObtaZo.ViewModels
 
         private async void StartWebSocket()
         {
+            DebugStatus = LanguageService.GetString("Str_ConnectingWaiting");
             try
             {
                 _loopCts = new CancellationTokenSource();
