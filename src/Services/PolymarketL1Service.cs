@@ -51,7 +51,7 @@ namespace ObtaZo.Services
         }
 
         /// <summary>
-        /// Builds, signs and posts a GTC limit order; returns the CLOB's JSON answer (with orderID).
+        /// Builds, signs (CLOB V2; maker and signer per the wallet's signature type) and posts a GTC limit order; returns the CLOB's JSON answer (with orderID).
         /// A rejection throws "Order Failed: " with the server's message.
         /// </summary>
         public async Task<string> PlaceOrderAsync(string privateKey, string apiKey, string apiSecret, string passphrase, string walletAddress,
@@ -67,11 +67,10 @@ namespace ObtaZo.Services
             var pusdUnits = new BigInteger(Math.Round(tickPrice * shares * 1_000_000m, 0, MidpointRounding.ToZero));
 
             int signatureType = await WalletTypeDetector.ResolveAsync(walletAddress, signer);
-            string maker = signatureType == 0 ? signer : walletAddress;
             var order = new JObject
             {
                 ["salt"] = RandomNumberGenerator.GetInt32(int.MaxValue),
-                ["maker"] = maker,
+                ["maker"] = signatureType == 0 ? signer : walletAddress,
                 ["signer"] = signatureType == 3 ? walletAddress : signer,
                 ["tokenId"] = tokenId,
                 ["makerAmount"] = (isBuy ? pusdUnits : sharesUnits).ToString(),
