@@ -24,7 +24,6 @@ namespace PolymarketSigner
     {
         public const string ProxyWalletFactory = "0xaB45c5A4B0c941a2F231C04C3f49182e1A254052";
         public const string RelayHub = "0xD216153c06E857cD7f72665E0aF1d7D82172F494";
-        public const string PUSD = "0xC011a7E12a19f7B1f670d46F03B03f3342E82DFB";
         // Relay parameters signed into the request: no relayer fee, gas paid by the relayer.
         private const string GasPrice = "0";
         private const string GasLimit = "10000000";
@@ -70,7 +69,7 @@ namespace PolymarketSigner
             var transfer = new TransferFunction { To = recipient, Value = new BigInteger(Math.Round(amount * 1_000_000m, 0, MidpointRounding.ToZero)) };
             byte[] data = new ProxyFunction
             {
-                Calls = new List<ProxyCall> { new ProxyCall { TypeCode = 1, To = PUSD, Value = 0, Data = transfer.GetCallData() } }
+                Calls = new List<ProxyCall> { new ProxyCall { TypeCode = 1, To = PolymarketWeb3Service.PUSD_ADDRESS, Value = 0, Data = transfer.GetCallData() } }
             }.GetCallData();
 
             byte[] hash = new ABIEncode().GetSha3ABIEncodedPacked(

@@ -26,7 +26,7 @@ namespace ObtaZo.Services
                                    : FlatBps > 0 ? $"flat {FlatBps} bps"
                                    : "no fee";
 
-        /// <summary>The fee at this price in bps of the notional, as signed into orders.</summary>
+        /// <summary>The fee at this price in bps of the notional (orders are sized with it; V2 orders do not carry it).</summary>
         public int GetEffectiveBps(decimal price)
         {
             if (IsDynamic) return (int)Math.Round(_rateBps * (1m - price), MidpointRounding.AwayFromZero);
