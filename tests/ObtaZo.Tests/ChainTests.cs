@@ -37,6 +37,16 @@ public class ChainTests : StandInTest
         Assert.Equal(0, await WalletTypeDetector.GetSignatureTypeAsync(Eoa, Eoa));
         Assert.Equal(1, await WalletTypeDetector.GetSignatureTypeAsync(plain, Eoa));
         Assert.Equal(3, await WalletTypeDetector.GetSignatureTypeAsync(deposit, Eoa));
+
+        // The legacy fallback while the node is down is not kept: the next order detects again
+        const string later = "0x00000000000000000000000000000000000000c4";
+        Server.Code[later] = "0x6080";
+        Server.Storage[(later, "0x360894a13ba1a3210667c828492db98dca3e2076cc3735a920a3ca505d382bbc")] = "0x01";
+        AppEndpoints.PolygonRpc = "http://127.0.0.1:9";
+        Assert.Equal(1, await WalletTypeDetector.ResolveAsync(later, Eoa));
+        Assert.Null(ConfigurationService.Current.WalletSignatureType);
+        AppEndpoints.PolygonRpc = Server.Url + "/rpc";
+        Assert.Equal(3, await WalletTypeDetector.ResolveAsync(later, Eoa));
     }
 
     [Fact]

@@ -40,7 +40,8 @@ namespace ObtaZo.Services
                 return overrideVal;
 
             int detected = await GetSignatureTypeAsync(walletAddress, eoaAddress);
-            if (cfg != null) cfg.WalletSignatureType = detected;
+            // The legacy 1 returned while the RPC is down is not kept, so detection runs again.
+            if (cfg != null && (detected != 1 || _cache.ContainsKey(walletAddress))) cfg.WalletSignatureType = detected;
             return detected;
         }
 
