@@ -5,8 +5,8 @@ namespace ObtaZo.Models
 {
     public class OrderModel
     {
-        [JsonProperty("id")]
-        public string? Id { get; set; }
+        [JsonIgnore]
+        public string? Id { get => OrderId; set => OrderId = value; }
         [JsonProperty("id")]
         public string? OrderId { get; set; } // "id" in Polymarket API
 

@@ -33,6 +33,7 @@ namespace ObtaZo.Models
                     _size = value;
                     OnPropertyChanged();
                     OnPropertyChanged(nameof(ProfitLoss));
+                    OnPropertyChanged(nameof(DisplayValue));
                 }
             }
         }
@@ -51,6 +52,7 @@ namespace ObtaZo.Models
                 {
                     _avgPrice = newVal;
                     OnPropertyChanged();
+                    OnPropertyChanged(nameof(DisplayValue));
                 }
             }
         }

@@ -79,6 +79,21 @@ public class ModelTests : IDisposable
         Assert.Equal("-$ 1.50 (-12.50%)", pos.ProfitLoss);
         Assert.Equal("LONG", pos.Side);
         Assert.Equal("Yes - Match", pos.EventTitle);
+
+        var changed = new List<string>();
+        pos.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        pos.Size = 20m;
+        pos.AvgPrice = 0.5m;
+        Assert.Equal(2, changed.FindAll(n => n == nameof(Position.DisplayValue)).Count);
+        Assert.Equal("$10.00", pos.DisplayValue);
+    }
+
+    [Fact]
+    public void OrderModelReadsTheApiId()
+    {
+        var order = JsonConvert.DeserializeObject<OrderModel>("{\"id\":\"0xabc\",\"side\":\"buy\",\"size\":\"5\"}");
+        Assert.Equal(("0xabc", "0xabc", "BUY"), (order.Id, order.OrderId, order.DisplaySide));
+        Assert.Contains("\"id\":\"0xabc\"", JsonConvert.SerializeObject(order));
     }
 
     [Fact]
