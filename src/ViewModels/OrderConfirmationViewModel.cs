@@ -12,6 +12,7 @@ namespace ObtaZo.ViewModels
         private readonly string _assetId;
         private readonly string _exchangeAddress;
         private string _statusMessage = "";
+        private bool _isPlacing;
 
         public OrderConfirmationViewModel(string marketName, string seriesName, string side, decimal price, decimal stake,
             string assetId, int feeRateBps, string exchangeAddress)
@@ -53,6 +54,9 @@ namespace ObtaZo.ViewModels
 
         private async Task ConfirmAsync()
         {
+            // One order per window: a second Confirm while the first is in flight does nothing
+            if (_isPlacing) return;
+            _isPlacing = true;
             var cfg = ConfigurationService.Current;
             try
             {

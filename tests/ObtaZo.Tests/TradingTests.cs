@@ -175,7 +175,9 @@ public class TradingTests : StandInTest
         vm.RequestClose += () => closed.TrySetResult();
 
         vm.ConfirmCommand.Execute(null);
+        vm.ConfirmCommand.Execute(null);   // a second click while the first order is in flight
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.Delay(500);
         var order = Assert.Single(Server.Orders);
         Assert.Equal(("BUY", "0.4", "25"), ((string)order["side"], (string)order["price"], (string)order["original_size"]));
         Assert.Equal(LanguageService.GetString("Str_OrderSuccess"), vm.StatusMessage);
