@@ -1090,8 +1090,8 @@ namespace ObtaZo.ViewModels
                     else
                     {
                         // (B) COMPLETE FILL CASE (Order has been removed from order book as Matched)
-                        if (double.TryParse(match.OriginalSize, out double origSize) && 
-                            double.TryParse(size, out double currentMatchedSize))
+                        if (double.TryParse(match.OriginalSize, NumberStyles.Any, CultureInfo.InvariantCulture, out double origSize) && 
+                            double.TryParse(size, NumberStyles.Any, CultureInfo.InvariantCulture, out double currentMatchedSize))
                         {
                             match.OriginalSize = (origSize + currentMatchedSize).ToString("F4", CultureInfo.InvariantCulture);
                         }
@@ -2832,8 +2832,8 @@ namespace ObtaZo.ViewModels
 
                 // FLASH GUARD: Pre-register intent ANTES de despachar as ordens.
                 // Se WS reportar fill antes do HTTP estabilizar, o isClosingSigma detecta e
-                // ClearPnLState() força zero exato.
-                if (totalSizeInShares > 0)
+                // ClearPnLState() força zero exato. Só quando a ordem cobre a posição inteira.
+                if (totalSizeInShares > 0 && totalSizeInShares >= Math.Abs(CurrentPosition?.Size ?? 0m) - INTENT_CLOSE_DUST)
                 {
                     _pendingFullCloseShares = totalSizeInShares;
                     _pendingFullCloseSetAt = DateTime.Now;
@@ -2994,6 +2994,7 @@ namespace ObtaZo.ViewModels
                 // Unsubscribe global events to prevent memory leaks
                 GlobalStakeChanged -= OnGlobalStakeChanged;
                 MainViewModel.OnGlobalBalanceUpdated -= OnGlobalBalanceUpdated;
+                MainViewModel.OnGlobalPositionsUpdated -= OnGlobalPositionsUpdated;
 
                 Logger.Log("Ladder " + MarketName + " Closed and Resources Cleaned up.");
             }
