@@ -106,8 +106,9 @@ namespace ObtaZo.ViewModels
         }
 
         // Cache for resolving titles of markets from orders/trades/ladder
-        private Dictionary<string, GammaMarket> _marketInfoCache = new Dictionary<string, GammaMarket>();
-        private HashSet<string> _pendingResolutions = new HashSet<string>();
+        // Read and written from the refresh's pool threads and the resolution tasks
+        private ConcurrentDictionary<string, GammaMarket> _marketInfoCache = new ConcurrentDictionary<string, GammaMarket>();
+        private ConcurrentDictionary<string, byte> _pendingResolutions = new ConcurrentDictionary<string, byte>();
 
 
         private string _licenseRemainingText;
@@ -474,7 +475,7 @@ namespace ObtaZo.ViewModels
                     decimal maticBal = await web3Svc.GetMaticBalanceAsync();
                     Logger.Log($"[Balance] On-chain → pUSD={pusdBal:N4} | MATIC={maticBal:N4}");
                     OnGlobalBalanceUpdated?.Invoke(pusdBal, maticBal);
-                    if (pusdBal > 0) { BalanceDisplay = $"{pusdBal:N2} pUSD"; return; }
+                    if (pusdBal >= 0) { BalanceDisplay = $"{pusdBal:N2} pUSD"; return; }
                 }
             }
             catch (Exception) { }
@@ -685,13 +686,14 @@ namespace ObtaZo.ViewModels
 
         private async Task ResolveTradeTitlesAsync()
         {
-            var neededMarkets = MyTrades.Select(t => t.Market).Distinct()
-                .Where(m => !_marketInfoCache.ContainsKey(m) && !_pendingResolutions.Contains(m))
+            var trades = Application.Current.Dispatcher.Invoke(() => MyTrades.ToList());
+            var neededMarkets = trades.Select(t => t.Market).Distinct()
+                .Where(m => !_marketInfoCache.ContainsKey(m) && !_pendingResolutions.ContainsKey(m))
                 .ToList();
                 
             foreach(var conditionId in neededMarkets)
             {
-                _pendingResolutions.Add(conditionId);
+                _pendingResolutions.TryAdd(conditionId, 0);
                 _ = Task.Run(async () => 
                 {
                     var marketInfo = await _apiService.GetMarketDetailsAsync(conditionId);
@@ -706,11 +708,11 @@ namespace ObtaZo.ViewModels
                             }
                         });
                     }
-                    _pendingResolutions.Remove(conditionId);
+                    _pendingResolutions.TryRemove(conditionId, out _);
                 });
             }
 
-            foreach(var t in MyTrades)
+            foreach(var t in trades)
             {
                 if (_marketInfoCache.TryGetValue(t.Market, out var info))
                 {
@@ -721,13 +723,14 @@ namespace ObtaZo.ViewModels
 
         private async Task ResolveOrderTitlesAsync()
         {
-            var neededMarkets = ActiveOrders.Select(o => o.Market).Distinct()
-                .Where(m => !_marketInfoCache.ContainsKey(m) && !_pendingResolutions.Contains(m))
+            var orders = Application.Current.Dispatcher.Invoke(() => ActiveOrders.ToList());
+            var neededMarkets = orders.Select(o => o.Market).Distinct()
+                .Where(m => !_marketInfoCache.ContainsKey(m) && !_pendingResolutions.ContainsKey(m))
                 .ToList();
                 
             foreach(var conditionId in neededMarkets)
             {
-                _pendingResolutions.Add(conditionId);
+                _pendingResolutions.TryAdd(conditionId, 0);
                 _ = Task.Run(async () => 
                 {
                     var marketInfo = await _apiService.GetMarketDetailsAsync(conditionId);
@@ -742,11 +745,11 @@ namespace ObtaZo.ViewModels
                             }
                         });
                     }
-                    _pendingResolutions.Remove(conditionId);
+                    _pendingResolutions.TryRemove(conditionId, out _);
                 });
             }
 
-            foreach(var o in ActiveOrders)
+            foreach(var o in orders)
             {
                 if (_marketInfoCache.TryGetValue(o.Market, out var info))
                 {
