@@ -319,6 +319,7 @@ namespace ObtaZo.Services
                     else if (_lastMarketMessageTime != DateTime.MinValue && (DateTime.Now - _lastMarketMessageTime).TotalSeconds > 30)
                     {
                         Logger.Log("[WS Watchdog] Market stream appears STALE (>30s). Forcing reconnect...");
+                        await _marketWs.DisconnectAsync();
                         restartMarket = true;
                     }
 
