@@ -29,9 +29,10 @@ public class ChainTests : StandInTest
     public async Task WalletTypeDetectorAnswers()
     {
         const string plain = "0x00000000000000000000000000000000000000c1", deposit = "0x00000000000000000000000000000000000000c3";
+        const string implSlot = "0x360894a13ba1a3210667c828492db98dca3e2076cc3735a920a3ca505d382bbc";
         Server.Code[plain] = "0x6080";
         Server.Code[deposit] = "0x6080";
-        Server.Storage[(deposit, "0x360894a13ba1a3210667c828492db98dca3e2076cc3735a920a3ca505d382bbc")] =
+        Server.Storage[(deposit, implSlot)] =
             "0x000000000000000000000000" + new string('a', 40);
 
         Assert.Equal(0, await WalletTypeDetector.GetSignatureTypeAsync(Eoa, Eoa));
@@ -41,7 +42,7 @@ public class ChainTests : StandInTest
         // The legacy fallback while the node is down is not kept: the next order detects again
         const string later = "0x00000000000000000000000000000000000000c4";
         Server.Code[later] = "0x6080";
-        Server.Storage[(later, "0x360894a13ba1a3210667c828492db98dca3e2076cc3735a920a3ca505d382bbc")] = "0x01";
+        Server.Storage[(later, implSlot)] = "0x01";
         AppEndpoints.PolygonRpc = "http://127.0.0.1:9";
         Assert.Equal(1, await WalletTypeDetector.ResolveAsync(later, Eoa));
         Assert.Null(ConfigurationService.Current.WalletSignatureType);
