@@ -1423,10 +1423,10 @@ namespace ObtaZo.ViewModels
                                      {
                                          for (int i = 0; i < market.Outcomes.Count; i++)
                                          {
-                                             var outEx = market.Outcomes[i];
+                                             var outcome = market.Outcomes[i];
                                              var tId = market.ClobTokenIds != null && market.ClobTokenIds.Count > i ? market.ClobTokenIds[i] : "";
                                              market.Children.Add(new OutcomeNode {
-                                                 Title = outEx,
+                                                 Title = outcome,
                                                  ParentMarket = market,
                                                  OutcomeId = i.ToString(),
                                                  TokenId = tId,
@@ -1526,7 +1526,7 @@ namespace ObtaZo.ViewModels
         private Event BuildCryptoMatchNode(Event evt, string candle, string seriesTitle, bool isLive)
         {
             double totalLiq = evt.Markets?.Sum(m => m.Liquidity ?? 0) ?? 0;
-            string prlLiq = totalLiq > 0 ? $" [${FormatLiquidity(totalLiq)}]" : "";
+            string liquidityText = totalLiq > 0 ? $" [${FormatLiquidity(totalLiq)}]" : "";
 
             string rawTitle = evt.Title;
             DateTime candleStartChron = DateTime.MinValue;
@@ -1553,7 +1553,7 @@ namespace ObtaZo.ViewModels
 
             var coinNode = new Event {
                 Title = rawTitle,
-                LiquidityText = prlLiq,
+                LiquidityText = liquidityText,
                 LiquidityValue = totalLiq,
                 Markets = evt.Markets ?? new List<Market>(),
                 Id = evt.Id, Slug = evt.Slug,

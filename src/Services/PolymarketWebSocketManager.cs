@@ -271,10 +271,10 @@ namespace ObtaZo.Services
                 
                 // For simplicity, we broadcast to all windows, 
                 // each window's VM will filter based on its own active order state.
-                List<ViewModels.LadderViewModel> allVVms;
-                lock (_lock) { allVVms = _attachedWindows.Values.ToList(); }
+                List<ViewModels.LadderViewModel> allVms;
+                lock (_lock) { allVms = _attachedWindows.Values.ToList(); }
                 
-                foreach (var vm in allVVms)
+                foreach (var vm in allVms)
                 {
                     vm.ProcessUserMessageExternally(json);
                 }

@@ -1222,7 +1222,7 @@ namespace ObtaZo.ViewModels
 
                 Logger.Log($"[PnL Debug] Optimistic Update: {currentSize} @ {currentAvg} -> Add {incomingSignedSize} @ {priceDec} => Result {newSize}");
 
-                bool isClosingSigma = (currentSize > 0 && incomingSignedSize < 0) || (currentSize < 0 && incomingSignedSize > 0);
+                bool isClosingFill = (currentSize > 0 && incomingSignedSize < 0) || (currentSize < 0 && incomingSignedSize > 0);
 
                 // FLASH GUARD (Close Intent): if user has a pending close intent, count down on fills.
                 if (_pendingFullCloseShares > 0m)
@@ -1233,7 +1233,7 @@ namespace ObtaZo.ViewModels
                         Logger.Log($"[PnL Intent] Timeout expired ({INTENT_TIMEOUT_SECONDS}s) — discarding stale intent of {_pendingFullCloseShares:F4} shares");
                         _pendingFullCloseShares = 0m;
                     }
-                    else if (isClosingSigma)
+                    else if (isClosingFill)
                     {
                         _pendingFullCloseShares -= Math.Abs(incomingSignedSize);
                         Logger.Log($"[PnL Intent] Decrement: -{Math.Abs(incomingSignedSize):F4} → pending={_pendingFullCloseShares:F4}");
@@ -1559,7 +1559,7 @@ namespace ObtaZo.ViewModels
             _mySellPrices = new HashSet<decimal>(userSellDict.Keys);
 
             // Aggregate book volumes
-            foreach (var b in snapshot.Item1)
+            foreach (var b in snapshot.Bids)
             {
                 decimal p = Math.Round(b.Key, 2);
                 if (p < 0.01m) p = 0.01m;
@@ -1567,7 +1567,7 @@ namespace ObtaZo.ViewModels
                 if (!buyDict.ContainsKey(p)) buyDict[p] = 0;
                 buyDict[p] += b.Value;
             }
-            foreach (var a in snapshot.Item2)
+            foreach (var a in snapshot.Asks)
             {
                 decimal p = Math.Round(a.Key, 2);
                 if (p < 0.01m) p = 0.01m;
@@ -1735,19 +1735,19 @@ namespace ObtaZo.ViewModels
             }
         }
 
-        private void SanitizeSnapshot(ValueTuple<Dictionary<decimal, decimal>, Dictionary<decimal, decimal>> snapshot)
+        private void SanitizeSnapshot((Dictionary<decimal, decimal> Bids, Dictionary<decimal, decimal> Asks) snapshot)
         {
             // Step 1: Remove Corrupted / Zombie Parsing Spikes (e.g. 999724 shares)
-            var badBids = snapshot.Item1.Where(k => k.Key < 0.001m || k.Key > 0.999m).Select(k => k.Key).ToList();
-            foreach (var bad in badBids) snapshot.Item1.Remove(bad);
+            var badBids = snapshot.Bids.Where(k => k.Key < 0.001m || k.Key > 0.999m).Select(k => k.Key).ToList();
+            foreach (var bad in badBids) snapshot.Bids.Remove(bad);
 
-            var badAsks = snapshot.Item2.Where(k => k.Key < 0.001m || k.Key > 0.999m).Select(k => k.Key).ToList();
-            foreach (var bad in badAsks) snapshot.Item2.Remove(bad);
+            var badAsks = snapshot.Asks.Where(k => k.Key < 0.001m || k.Key > 0.999m).Select(k => k.Key).ToList();
+            foreach (var bad in badAsks) snapshot.Asks.Remove(bad);
 
             // Step 2: Polymarket User Cancel Lag Filter
             // If there is an inverted/crossed spread (Max Bid >= Min Ask), cross-reference with our own open orders to prevent stale snapshots
-            var keysB = snapshot.Item1.Keys.ToList();
-            var keysA = snapshot.Item2.Keys.ToList();
+            var keysB = snapshot.Bids.Keys.ToList();
+            var keysA = snapshot.Asks.Keys.ToList();
 
             if (keysB.Count > 0 && keysA.Count > 0)
             {
@@ -1770,12 +1770,12 @@ namespace ObtaZo.ViewModels
 
                     // Erase corrupted BEST BID if we have NO buy orders open at that exact price level
                     // (We know the cancellation just arrived via WS and the HTTP Snapshot is stale)
-                    var badBestBids = snapshot.Item1.Keys.Where(k => k >= minAsk && !userBidPrices.Contains(Math.Round(k, 2))).ToList();
-                    foreach (var bad in badBestBids) snapshot.Item1.Remove(bad);
+                    var badBestBids = snapshot.Bids.Keys.Where(k => k >= minAsk && !userBidPrices.Contains(Math.Round(k, 2))).ToList();
+                    foreach (var bad in badBestBids) snapshot.Bids.Remove(bad);
 
                     // Erase corrupted BEST ASK if we have NO sell orders open at that exact price level
-                    var badBestAsks = snapshot.Item2.Keys.Where(k => k <= maxBid && !userAskPrices.Contains(Math.Round(k, 2))).ToList();
-                    foreach (var bad in badBestAsks) snapshot.Item2.Remove(bad);
+                    var badBestAsks = snapshot.Asks.Keys.Where(k => k <= maxBid && !userAskPrices.Contains(Math.Round(k, 2))).ToList();
+                    foreach (var bad in badBestAsks) snapshot.Asks.Remove(bad);
                 }
             }
         }
@@ -2760,18 +2760,18 @@ namespace ObtaZo.ViewModels
             if (isSell ? (totalSizeInShares < 5m) : (totalSizeInShares < 5m || atOpenValue < 2m))
             {
                 decimal ownedShares = Math.Abs(CurrentPosition?.Size ?? 0m);
-                string _onlyMsg;
+                string minimumMsg;
                 if (isSell)
                 {
                     // SELL mínimo só vale a quantidade de shares — não depende do preço
-                    _onlyMsg = string.Format(LanguageService.GetString("Str_ErrorPolymarketMinimumSell"), totalSizeInShares.ToString("F2"));
-                    _onlyMsg += " " + string.Format(LanguageService.GetString("Str_ErrorSharesOwned"), ownedShares.ToString("F2"));
+                    minimumMsg = string.Format(LanguageService.GetString("Str_ErrorPolymarketMinimumSell"), totalSizeInShares.ToString("F2"));
+                    minimumMsg += " " + string.Format(LanguageService.GetString("Str_ErrorSharesOwned"), ownedShares.ToString("F2"));
                 }
                 else
                 {
-                    _onlyMsg = string.Format(LanguageService.GetString("Str_ErrorPolymarketMinimum"), totalSizeInShares.ToString("F2"), atOpenValue.ToString("F2"));
+                    minimumMsg = string.Format(LanguageService.GetString("Str_ErrorPolymarketMinimum"), totalSizeInShares.ToString("F2"), atOpenValue.ToString("F2"));
                 }
-                DebugStatus = _onlyMsg;
+                DebugStatus = minimumMsg;
                 Logger.Log($"[Order Gate] Mínimo Polymarket ({side}): shares={totalSizeInShares:F2} valor=${atOpenValue:F2} | owned={ownedShares:F2}");
                 return;
             }
@@ -2831,7 +2831,7 @@ namespace ObtaZo.ViewModels
                 }
 
                 // FLASH GUARD: Pre-register intent ANTES de despachar as ordens.
-                // Se WS reportar fill antes do HTTP estabilizar, o isClosingSigma detecta e
+                // Se WS reportar fill antes do HTTP estabilizar, o isClosingFill detecta e
                 // ClearPnLState() força zero exato. Só quando a ordem cobre a posição inteira.
                 if (totalSizeInShares > 0 && totalSizeInShares >= Math.Abs(CurrentPosition?.Size ?? 0m) - INTENT_CLOSE_DUST)
                 {
@@ -3247,11 +3247,11 @@ namespace ObtaZo.ViewModels
             bool closeIsSell = string.Equals(side, "SELL", StringComparison.OrdinalIgnoreCase);
             if (closeIsSell ? (sharesToClose < 5m) : (sharesToClose < 5m || closeOpenValue < 2m))
             {
-                string _onlyMsg = closeIsSell
+                string minimumMsg = closeIsSell
                     ? string.Format(LanguageService.GetString("Str_ErrorPolymarketMinimumSell"), sharesToClose.ToString("F2"))
                     : string.Format(LanguageService.GetString("Str_ErrorPolymarketMinimum"), sharesToClose.ToString("F2"), closeOpenValue.ToString("F2"));
-                _onlyMsg += " " + string.Format(LanguageService.GetString("Str_ErrorSharesOwned"), Math.Abs(CurrentPosition?.Size ?? sharesToClose).ToString("F2"));
-                DebugStatus = _onlyMsg;
+                minimumMsg += " " + string.Format(LanguageService.GetString("Str_ErrorSharesOwned"), Math.Abs(CurrentPosition?.Size ?? sharesToClose).ToString("F2"));
+                DebugStatus = minimumMsg;
                 Logger.Log($"[Close Gate] Mínimo Polymarket ({side}): shares={sharesToClose:F2} valor=${closeOpenValue:F2}.");
                 _isLiquidationInProgress = false;
                 return;

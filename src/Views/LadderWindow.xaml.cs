@@ -28,9 +28,9 @@ public partial class LadderWindow : Window
     {
         Loaded += (s, e) =>
         {
-            var wa = SystemParameters.WorkArea;
-            Height = wa.Height;
-            Top    = wa.Top;
+            var workArea = SystemParameters.WorkArea;
+            Height = workArea.Height;
+            Top    = workArea.Top;
 
             var existing = Application.Current.Windows
                 .OfType<LadderWindow>()
@@ -40,10 +40,10 @@ public partial class LadderWindow : Window
             double w     = ActualWidth > 0 ? ActualWidth : 295;
             double left;
             if (existing.Count == 0)
-                left = wa.Right - w;
+                left = workArea.Right - w;
             else
                 left = existing.Min(x => x.Left) - w;
-            if (left < wa.Left) left = wa.Right - w; // fallback
+            if (left < workArea.Left) left = workArea.Right - w; // fallback
             Left = left;
         };
     }
