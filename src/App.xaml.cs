@@ -31,7 +31,7 @@ namespace ObtaZo
                 o.Dsn = "https://examplePublicKey@o0.ingest.sentry.io/0";
                 o.Debug = false; // Disable debug to reduce console noise
                 o.TracesSampleRate = 1.0;
-                o.Release = "2.1.2";
+                o.Release = VersionCheckService.CurrentVersion;
                 o.Environment = "Production";
             });
 

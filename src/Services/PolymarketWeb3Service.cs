@@ -115,7 +115,7 @@ namespace ObtaZo.Services
             try
             {
                 if (!privateKey.StartsWith("0x")) privateKey = "0x" + privateKey;
-                var account = new Account(privateKey, new BigInteger(137));
+                var account = new Account(privateKey, ClobAuthSigner.ChainId);
                 var web3Signer = new Web3(account, RPC_URL);
 
                 BigInteger maxApproval = BigInteger.Parse("115792089237316195423570985008687907853269984665640564039457584007913129639935");

@@ -43,7 +43,7 @@ namespace ObtaZo.ViewModels
         private decimal _wsEntryFeeShares;
         private MarketFeeInfo _marketFeeInfo = new MarketFeeInfo();
         private bool _marketFeeInfoFetched;
-        private string _cachedExchangeAddress = "0xE111180000d2663C0091e4f400237545B87B996B";
+        private string _cachedExchangeAddress = PolymarketWeb3Service.CTF_EXCHANGE;
         private int _ordersRefreshCounter;
         private bool _isLiquidationInProgress;
         private DateTime _lastLiquidationTime = DateTime.MinValue;
@@ -578,12 +578,12 @@ namespace ObtaZo.ViewModels
                                 var root = Newtonsoft.Json.Linq.JObject.Parse(json);
                                 if (root["neg_risk"] != null && (bool)root["neg_risk"] == true)
                                 {
-                                    _cachedExchangeAddress = "0xe2222d279d744050d28e00520010520000310F59";
+                                    _cachedExchangeAddress = PolymarketWeb3Service.NEG_RISK_EXCHANGE;
                                     Logger.Log($"[Market Initialization] Neg Risk detected. Exchange={_cachedExchangeAddress}");
                                 }
                                 else
                                 {
-                                    _cachedExchangeAddress = "0xE111180000d2663C0091e4f400237545B87B996B";
+                                    _cachedExchangeAddress = PolymarketWeb3Service.CTF_EXCHANGE;
                                     Logger.Log($"[Market Initialization] Regular market. Exchange={_cachedExchangeAddress}");
                                 }
 
@@ -2575,7 +2575,7 @@ namespace ObtaZo.ViewModels
             {
                 string pk = config.PrivateKey;
                 if (!pk.StartsWith("0x")) pk = "0x" + pk;
-                var account = new Account(pk, 137);
+                var account = new Account(pk, ClobAuthSigner.ChainId);
                 
                 // Gasless proxy wallets don't have EOA funds; approve is not needed for access.
                 bool isProxy = !string.Equals(config.WalletAddress, account.Address, StringComparison.OrdinalIgnoreCase);
@@ -2584,7 +2584,7 @@ namespace ObtaZo.ViewModels
                 web3.InitializeWithPrivateKey(pk.StartsWith("0x") ? pk.Substring(2) : pk, config.WalletAddress);
 
                 // Polymarket V2 collateral: pUSD (1:1 backed by USDC.e).
-                string collateralToken = "0xC011a7E12a19f7B1f670d46F03B03f3342E82DFB";
+                string collateralToken = PolymarketWeb3Service.PUSD_ADDRESS;
 
                 // 1) Saldo on-chain como fonte da verdade — ANTES do balance check; clamp garante consistência.
                 decimal currentBalance = await web3.GetTokenBalanceAsync(collateralToken);

@@ -209,7 +209,7 @@ namespace ObtaZo.ViewModels
             set { _isPrivateKeyVisible = value; OnPropertyChanged(); }
         }
 
-        public string CurrentVersion => "2.1.2";
+        public string CurrentVersion => VersionCheckService.CurrentVersion;
 
         public bool IsCheckingVersion
         {
@@ -865,7 +865,7 @@ namespace ObtaZo.ViewModels
                 scope.SetTag("wallet_address", WalletAddress);
                 scope.SetTag("email", Email ?? "");
                 scope.SetTag("balance_pusd", balance.ToString("F2"));
-                scope.SetTag("app_version", "2.1.2");
+                scope.SetTag("app_version", VersionCheckService.CurrentVersion);
                 scope.SetTag("collateral", "pUSD");
             });
             Logger.Log($"[Login] Login complete. Wallet={WalletAddress} | Balance={balance:F2} pUSD");
