@@ -339,8 +339,7 @@ namespace ObtaZo.ViewModels
 
                 try 
                 {
-                    var _ethKey = new Nethereum.Signer.EthECKey(keys.PrivateKey);
-                    keys.Address = _ethKey.GetPublicAddress();
+                    keys.Address = new Nethereum.Signer.EthECKey(keys.PrivateKey).GetPublicAddress();
                 } 
                 catch {}
 

@@ -131,7 +131,7 @@ namespace ObtaZo.Models
             {
                 decimal remainingUsdc = budget;
                 decimal totalShares = 0;
-                decimal feeMult = 1 + ((decimal)feeRateBps / 10000m);
+                decimal feeMult = 1 + (feeRateBps / 10000m);
 
                 foreach (var ask in _asks)
                 {
@@ -171,7 +171,7 @@ namespace ObtaZo.Models
             {
                 decimal remainingUsdcNeeded = targetUsdc;
                 decimal totalShares = 0;
-                decimal payoutMult = 1 - ((decimal)feeRateBps / 10000m);
+                decimal payoutMult = 1 - (feeRateBps / 10000m);
 
                 foreach (var bid in _bids)
                 {
@@ -211,7 +211,7 @@ namespace ObtaZo.Models
             lock (_lock)
             {
                 decimal remainingUsdc = budget;
-                decimal feeMult = 1 + ((decimal)feeRateBps / 10000m);
+                decimal feeMult = 1 + (feeRateBps / 10000m);
 
                 foreach (var ask in _asks)
                 {
@@ -253,7 +253,7 @@ namespace ObtaZo.Models
             lock (_lock)
             {
                 decimal remainingUsdcNeeded = targetUsdc;
-                decimal payoutMult = 1 - ((decimal)feeRateBps / 10000m);
+                decimal payoutMult = 1 - (feeRateBps / 10000m);
 
                 foreach (var bid in _bids)
                 {

@@ -95,7 +95,7 @@ namespace ObtaZo.Services
                 var allowanceWei = await allowanceFunc.CallAsync<BigInteger>(_walletAddress, spender);
                 
                 // In USDC, uint256 max is usually interpreted as infinite.
-                if (allowanceWei > BigInteger.Parse("999999999999999")) return decimal.MaxValue;
+                if (allowanceWei > 999_999_999_999_999) return decimal.MaxValue;
 
                 // USDC (USDC.E PoS) and pUSD have 6 decimals
                 return (decimal)allowanceWei / 1_000_000m;
@@ -129,7 +129,7 @@ namespace ObtaZo.Services
                 try
                 {
                     var est = await approveFunc.EstimateGasAsync(account.Address, null, null, spender, maxApproval);
-                    gasLimit = new Nethereum.Hex.HexTypes.HexBigInteger(est.Value * BigInteger.Parse("120") / BigInteger.Parse("100"));
+                    gasLimit = new Nethereum.Hex.HexTypes.HexBigInteger(est.Value * 120 / 100);
                 }
                 catch
                 {
@@ -138,7 +138,7 @@ namespace ObtaZo.Services
 
                 // Gas price: usa o gas price atual da rede com 50% de margem
                 var gasPrice = await web3Signer.Eth.GasPrice.SendRequestAsync();
-                var adjustedGasPrice = new Nethereum.Hex.HexTypes.HexBigInteger(gasPrice.Value * BigInteger.Parse("150") / BigInteger.Parse("100"));
+                var adjustedGasPrice = new Nethereum.Hex.HexTypes.HexBigInteger(gasPrice.Value * 150 / 100);
 
                 Logger.Log($"[Web3 Approve] token={tokenAddress} spender={spender} gas={gasLimit.Value} gwei={Nethereum.Web3.Web3.Convert.FromWei(adjustedGasPrice.Value, Nethereum.Util.UnitConversion.EthUnit.Gwei):F1}");
 

@@ -41,9 +41,7 @@ namespace ObtaZo.Services
             try
             {
                 var key = new EthECKey(cleaned);
-                string addr = new AddressUtil().ConvertToChecksumAddress(key.GetPublicAddress());
-
-                eoaAddress = addr;
+                eoaAddress = new AddressUtil().ConvertToChecksumAddress(key.GetPublicAddress());
                 normalized = cleaned.ToLowerInvariant();
                 return true;
             }

@@ -1375,7 +1375,7 @@ namespace ObtaZo.ViewModels
             Interlocked.Increment(ref _positionStateVersion); // INVALIDATES any in-flight REST/metadata result
 
             // Capture direction BEFORE zeroing (used for lockout window decision)
-            decimal clearedSign = (decimal)Math.Sign(CurrentPosition?.Size ?? 0m);
+            decimal clearedSign = Math.Sign(CurrentPosition?.Size ?? 0m);
 
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -2888,11 +2888,10 @@ namespace ObtaZo.ViewModels
                     {
                         if (!success)
                         {
-                            var pRef = pending;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                if (string.Equals(side, "BUY", StringComparison.OrdinalIgnoreCase)) BuyOrders.Remove(pRef);
-                                else SellOrders.Remove(pRef);
+                                if (string.Equals(side, "BUY", StringComparison.OrdinalIgnoreCase)) BuyOrders.Remove(pending);
+                                else SellOrders.Remove(pending);
                             });
                         }
                     }

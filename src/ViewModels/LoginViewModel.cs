@@ -844,8 +844,7 @@ namespace ObtaZo.ViewModels
                 // Balance query uses the V2 collateral (pUSD) balance helper.
                 var w3 = new ObtaZo.Services.PolymarketWeb3Service();
                 w3.SetWalletAddress(WalletAddress);
-                var new_bal = await w3.GetPUSDBalanceAsync();
-                balance = new_bal;
+                balance = await w3.GetPUSDBalanceAsync();
             }
             catch { /* balance not critical for login */ }
 
