@@ -802,7 +802,7 @@ namespace ObtaZo.ViewModels
                 }
                 else if (obj is Event evt)
                 {
-                    // NOVO COMPORTAMENTO: Se clicou no Evento Principal (Match), busca os mercados primários.
+                    // Se clicou no Evento Principal (Match), busca os mercados primários.
                     // Principais costumam ser: Sport Name, Moneyline (Winner) e Draw.
                     if (evt.Markets != null && evt.Markets.Count > 0)
                     {
@@ -862,7 +862,7 @@ namespace ObtaZo.ViewModels
                                     cascadeOffset += 295;
                                 }
                             }
-                            return; // Skip original legacy behaviour
+                            return;
                         }
                         else if (evt.Markets.Count == 1)
                         {
@@ -993,7 +993,7 @@ namespace ObtaZo.ViewModels
 
                 if (realMarket != null)
                 {
-                    // PATCH: Se o mercado veio do Trades/Position, ele pode não ter os Titles do Evento injetados.
+                    // Se o mercado veio do Trades/Position, ele pode não ter os Titles do Evento injetados.
                     if (string.IsNullOrEmpty(realMarket.ParentMatchTitle))
                     {
                         realMarket.ParentMatchTitle = fullEvent.Title; // Title da Pai (Ex: "Team A vs Team B")

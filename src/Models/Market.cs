@@ -61,7 +61,6 @@ namespace ObtaZo.Models
         [JsonProperty("closed")]
         public bool Closed { get; set; }
 
-        // BUSiNESS RULE: Liquidity
         [JsonProperty("liquidity")]
         public double? Liquidity { get; set; }
 

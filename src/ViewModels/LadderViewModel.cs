@@ -188,7 +188,7 @@ namespace ObtaZo.ViewModels
         public ICommand PlaceBackOrderCommand { get; private set; }
         public ICommand PlaceLayOrderCommand { get; private set; }
 
-        // Added to support XAML Exchange Monitor button
+        // The ladder's Console button opens the developer console
         public void ExecuteShowConsole()
         {
             if (Application.Current?.MainWindow?.DataContext is MainViewModel mainVm)
