@@ -632,11 +632,8 @@ namespace ObtaZo.ViewModels
                 foreach (var condId in uniqueMarkets)
                 {
                     GammaMarket? marketInfo = null;
-                    lock (_marketInfoCache)
-                    {
-                        if (_marketInfoCache.TryGetValue(condId, out var cached)) 
-                            marketInfo = cached;
-                    }
+                    if (_marketInfoCache.TryGetValue(condId, out var cached)) 
+                        marketInfo = cached;
 
                     if (marketInfo == null)
                     {
@@ -646,7 +643,7 @@ namespace ObtaZo.ViewModels
                             if (details != null && details.Count > 0)
                             {
                                 marketInfo = details[0];
-                                lock (_marketInfoCache) { _marketInfoCache[condId] = marketInfo; }
+                                _marketInfoCache[condId] = marketInfo;
                             }
                         } 
                         catch { continue; }
@@ -698,7 +695,7 @@ namespace ObtaZo.ViewModels
                     var marketInfo = await _apiService.GetMarketDetailsAsync(conditionId);
                     if (marketInfo != null && marketInfo.Count > 0)
                     {
-                        lock(_marketInfoCache) _marketInfoCache[conditionId] = marketInfo[0];
+                        _marketInfoCache[conditionId] = marketInfo[0];
                         Application.Current.Dispatcher.Invoke(() => 
                         {
                             foreach(var t in MyTrades.Where(t => t.Market == conditionId))
@@ -735,7 +732,7 @@ namespace ObtaZo.ViewModels
                     var marketInfo = await _apiService.GetMarketDetailsAsync(conditionId);
                     if (marketInfo != null && marketInfo.Count > 0)
                     {
-                        lock(_marketInfoCache) _marketInfoCache[conditionId] = marketInfo[0];
+                        _marketInfoCache[conditionId] = marketInfo[0];
                         Application.Current.Dispatcher.Invoke(() => 
                         {
                             foreach(var t in ActiveOrders.Where(o => o.Market == conditionId))
