@@ -91,7 +91,7 @@ namespace ObtaZo.Models
                         foreach (var suffix in suffixes)
                         {
                             int endIndex = Question.LastIndexOf(suffix, StringComparison.OrdinalIgnoreCase);
-                            if (endIndex != -1 && endIndex > startIndex)
+                            if (endIndex != -1 && endIndex >= startIndex + pattern.Length)
                             {
                                 string team = Question.Substring(startIndex + pattern.Length, endIndex - (startIndex + pattern.Length)).Trim();
                                 return winStrPrefix + team;

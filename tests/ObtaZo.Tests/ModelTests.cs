@@ -16,6 +16,8 @@ public class ModelTests : IDisposable
         var win = new Market { Question = "Will Arsenal win on 2026-12-12?" };
         Assert.Equal("Winner: Arsenal", win.FriendlyName);
         Assert.Equal("W", win.IconType);
+        // " win" is only found inside "Will Winterthur", so the " beat" suffix names the team.
+        Assert.Equal("Winner: Winterthur", new Market { Question = "Will Winterthur beat Basel?" }.FriendlyName);
 
         var draw = new Market { Question = "Will Arsenal vs. Chelsea end in a draw?" };
         Assert.Equal("Draw", draw.FriendlyName);
