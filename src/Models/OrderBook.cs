@@ -108,12 +108,12 @@ namespace ObtaZo.Models
 
         public decimal? GetBestBid()
         {
-            lock (_lock) return _bids.Keys.FirstOrDefault();
+            lock (_lock) return _bids.Count > 0 ? _bids.Keys.First() : null;
         }
 
         public decimal? GetBestAsk()
         {
-            lock (_lock) return _asks.Keys.FirstOrDefault();
+            lock (_lock) return _asks.Count > 0 ? _asks.Keys.First() : null;
         }
 
         public decimal GetSize(bool isBid, decimal price)

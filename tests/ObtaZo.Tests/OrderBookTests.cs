@@ -26,6 +26,8 @@ public class OrderBookTests
         Assert.Equal(0.48m, book.GetBestAsk());
         Assert.Equal(0m, book.GetSize(true, 0.45m));
         Assert.Equal(5m, book.GetSize(false, 0.48m));
+        Assert.Null(new OrderBook().GetBestBid());
+        Assert.Null(new OrderBook().GetBestAsk());
     }
 
     [Fact]
