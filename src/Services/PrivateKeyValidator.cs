@@ -13,7 +13,7 @@ namespace ObtaZo.Services
     public static class PrivateKeyValidator
     {
         private static readonly Regex HexKey64  = new(@"^[0-9a-fA-F]{64}$",   RegexOptions.Compiled);
-        private static readonly Regex HexAddr40 = new(@"^0x[0-9a-fA-F]{40}$", RegexOptions.Compiled);
+        private static readonly Regex HexAddr40 = new(@"^0[xX][0-9a-fA-F]{40}$", RegexOptions.Compiled);
 
         /// <summary>
         /// Validates and normalizes a private key.

@@ -146,6 +146,7 @@ public class GateTests
         Assert.False(PrivateKeyValidator.TryNormalizePrivateKey("0x1234", out _, out _));
 
         Assert.True(PrivateKeyValidator.IsValidAddressFormat("19e7e376e7c213b7e7e7e46cc70a5dd086daff2a"));
+        Assert.True(PrivateKeyValidator.IsValidAddressFormat("0X19e7e376e7c213b7e7e7e46cc70a5dd086daff2a"));
         Assert.False(PrivateKeyValidator.IsValidAddressFormat("0x123"));
         Assert.Equal("0x19E7E376E7C213B7E7e7e46cc70A5dD086DAff2A", PrivateKeyValidator.NormalizeAddress("19e7e376e7c213b7e7e7e46cc70a5dd086daff2a"));
         Assert.True(PrivateKeyValidator.IsInvalidKeyException(new Exception("x", new FormatException("not hex"))));
