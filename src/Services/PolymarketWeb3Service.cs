@@ -206,7 +206,11 @@ namespace ObtaZo.Services
                 var balanceWei = await _web3.Eth.GetBalance.SendRequestAsync(_walletAddress);
                 return Nethereum.Web3.Web3.Convert.FromWei(balanceWei.Value, Nethereum.Util.UnitConversion.EthUnit.Ether);
             }
-            catch { return 0m; }
+            catch (Exception ex)
+            {
+                Logger.Log($"[Web3 MaticBalance Error] {ex.Message}");
+                return -1;
+            }
         }
 
         /// <summary>Current network gas price in Ether units, for diagnostics.</summary>

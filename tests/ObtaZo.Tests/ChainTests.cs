@@ -23,6 +23,12 @@ public class ChainTests : StandInTest
         Assert.True(tx.StartsWith("0x"), tx);
         Assert.True(Server.Receipts.ContainsKey(tx));
         Assert.Equal(decimal.MaxValue, await web3.GetPUSDAllowanceAsync(PolymarketWeb3Service.CTF_EXCHANGE));
+
+        // A failed RPC call is told apart from an empty wallet, as the token balance is.
+        AppEndpoints.PolygonRpc = Server.Url + "/missing";
+        var down = new PolymarketWeb3Service();
+        down.InitializeWithPrivateKey(PrivateKey, null);
+        Assert.Equal(-1m, await down.GetMaticBalanceAsync());
     }
 
     [Fact]
