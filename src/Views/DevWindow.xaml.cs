@@ -53,10 +53,10 @@ public partial class DevWindow : Window
     private void AppendLog(string msg)
     {
         var entry = new LogEntry(msg, DetectLevel(msg));
-        lock (_allLogs) _allLogs.Add(entry);
 
         Dispatcher.InvokeAsync(() =>
         {
+            lock (_allLogs) _allLogs.Add(entry);
             if (PassesFilter(entry)) AppendParagraph(entry);
             UpdateCounts();
         });
