@@ -272,6 +272,7 @@ namespace ObtaZo.ViewModels
             {
                 MarketSearchResults.Clear();
                 ShowMarketSearchResults = false;
+                IsSearching = false;
                 return;
             }
 
