@@ -458,7 +458,7 @@ namespace ObtaZo.ViewModels
 
         public RelayCommand OpenOrderLadderCommand { get; }
         
-        private async void LoadBalance()
+        private async Task LoadBalance()
         {
             try
             {
@@ -478,10 +478,10 @@ namespace ObtaZo.ViewModels
                     if (pusdBal >= 0) { BalanceDisplay = $"{pusdBal:N2} pUSD"; return; }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Logger.Log($"[Balance] Error: {ex.Message}"); }
         }
 
-        private async void LoadOrders()
+        private async Task LoadOrders()
         {
             // Orders and Trades are CLOB API local objects, only requires API Key.
             if (!ConfigurationService.Current.IsConfigured) return;
@@ -531,7 +531,7 @@ namespace ObtaZo.ViewModels
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Logger.Log($"LoadOrders Exception: {ex.Message}"); }
 
             try
             {
@@ -613,7 +613,7 @@ namespace ObtaZo.ViewModels
                     ResolvePositionOutcomesAsync();
                 }
             } 
-            catch (Exception) { }
+            catch (Exception ex) { Logger.Log($"LoadPositions Exception: {ex.Message}"); }
         }
 
         private async Task ResolvePositionOutcomesAsync()
