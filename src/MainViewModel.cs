@@ -544,7 +544,7 @@ namespace ObtaZo.ViewModels
                      {
                          Application.Current.Dispatcher.Invoke(() => 
                          {
-                             var newTrades = tradeWrapper.Data.Where(t => !MyTrades.Select(x => x.Id).Contains(t.Id)).ToList();
+                             var newTrades = tradeWrapper.Data.Where(t => !MyTrades.Select(x => x.Id).Contains(t.Id)).Reverse().ToList();
                              foreach (var t in newTrades) 
                              {
                                 t.OpenMarketCommand = OpenOrderLadderCommand;
