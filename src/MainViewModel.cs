@@ -813,7 +813,7 @@ namespace ObtaZo.ViewModels
 
                         // Sort them logically: Team 1, Draw, Team 2
                         primaryMarkets = primaryMarkets.OrderBy(m => {
-                            string title = evt.Title ?? "";
+                            string title = System.Text.RegularExpressions.Regex.Replace((evt.Title ?? "").Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
                             string[] teams = title.Contains(" vs ") ? title.Split(new[] { " vs " }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
                             string winPrefix = LanguageService.GetString("Str_WinnerPrefix");
                             string drawStr = LanguageService.GetString("Str_Draw");
@@ -1172,7 +1172,7 @@ namespace ObtaZo.ViewModels
                      {
                          var drawStr = LanguageService.GetString("Str_Draw");
                          var winPrefix = LanguageService.GetString("Str_WinnerPrefix");
-                         var title = manualEvtNode.Title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", "");
+                         var title = System.Text.RegularExpressions.Regex.Replace(manualEvtNode.Title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
                          string[] teamsInTitle = title.Contains(" vs ") ? title.Split(new[] { " vs " }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
                          
                          manualEvtNode.Markets = manualEvtNode.Markets
@@ -1395,7 +1395,7 @@ namespace ObtaZo.ViewModels
                              if (evtNode.Markets != null)
                              {
                                  // Customiza Mercados dentro de cada Match: Moneyline primeiro (Time 1, Empate, Time 2), Depois Liquidez descendente
-                                 var title = evtNode.Title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", "");
+                                 var title = System.Text.RegularExpressions.Regex.Replace(evtNode.Title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
                                  string[] teams = title.Contains(" vs ") ? title.Split(new[] { " vs " }, StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
                                  
                                  evtNode.Markets = evtNode.Markets
