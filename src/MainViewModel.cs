@@ -813,7 +813,7 @@ namespace ObtaZo.ViewModels
 
                         // Sort them logically: Team 1, Draw, Team 2
                         primaryMarkets = primaryMarkets.OrderBy(m => {
-                            string title = System.Text.RegularExpressions.Regex.Replace((evt.Title ?? "").Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
+                            string title = StripNodeDecorations(evt.Title ?? "");
                             string[] teams = title.Contains(" vs ") ? title.Split(new[] { " vs " }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
                             string winPrefix = LanguageService.GetString("Str_WinnerPrefix");
                             string drawStr = LanguageService.GetString("Str_Draw");
@@ -1172,7 +1172,7 @@ namespace ObtaZo.ViewModels
                      {
                          var drawStr = LanguageService.GetString("Str_Draw");
                          var winPrefix = LanguageService.GetString("Str_WinnerPrefix");
-                         var title = System.Text.RegularExpressions.Regex.Replace(manualEvtNode.Title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
+                         var title = StripNodeDecorations(manualEvtNode.Title);
                          string[] teamsInTitle = title.Contains(" vs ") ? title.Split(new[] { " vs " }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
                          
                          manualEvtNode.Markets = manualEvtNode.Markets
@@ -1395,7 +1395,7 @@ namespace ObtaZo.ViewModels
                              if (evtNode.Markets != null)
                              {
                                  // Customiza Mercados dentro de cada Match: Moneyline primeiro (Time 1, Empate, Time 2), Depois Liquidez descendente
-                                 var title = System.Text.RegularExpressions.Regex.Replace(evtNode.Title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
+                                 var title = StripNodeDecorations(evtNode.Title);
                                  string[] teams = title.Contains(" vs ") ? title.Split(new[] { " vs " }, StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
                                  
                                  evtNode.Markets = evtNode.Markets
@@ -1722,6 +1722,12 @@ namespace ObtaZo.ViewModels
         protected void OnPropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+
+        /// <summary>A match node's title without the emoji prefix and the " [dd/MM]" date suffix that the tree adds.</summary>
+        private static string StripNodeDecorations(string title)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(title.Replace("⚽ ", "").Replace("🎮 ", "").Replace("📌 ", ""), @" \[\d\d/\d\d\]$", "");
         }
 
         /// <summary>
